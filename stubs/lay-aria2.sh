@@ -6,7 +6,8 @@
 set -e
 dir="${XDG_CONFIG_HOME:-$HOME/.config}/rodownloader"
 mkdir -p "$dir"
-cp "$(dirname "$0")/../src/Resources/aria2.conf" "$(dirname "$0")/../src/Resources/aria2.session" "$dir/"
+resources="$(dirname "$0")/../src/Resources"
+cp "$resources/aria2.conf" "$resources/aria2.session" "$dir/"
 cat > "$dir/aria2c.exe" <<'SCRIPT'
 #!/bin/sh
 # 替身：代替 Windows 的 aria2c.exe，以同样的参数运行 Debian 的 aria2c（exec，Kill 即结束 aria2c）

@@ -1,4 +1,3 @@
-using Downloader;
 using Xunit;
 
 namespace Downloader.Tests
