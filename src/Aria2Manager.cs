@@ -207,9 +207,11 @@ namespace Downloader
 
                     _aria2Process = new Process();
                     _aria2Process.StartInfo.FileName = Path.Combine(_extractionDir, "aria2c.exe");
+                    // 目录末尾的反斜杠要成对写，否则会转义掉右引号（如 "C:\"）
                     _aria2Process.StartInfo.Arguments = string.Format(
                         "--conf-path=\"{0}\" --dir=\"{1}\" --enable-rpc=true --rpc-listen-port={2}",
-                        Path.Combine(_extractionDir, "aria2.conf"), _downloadDir, port);
+                        Path.Combine(_extractionDir, "aria2.conf"),
+                        System.Text.RegularExpressions.Regex.Replace(_downloadDir, @"\\+$", "$0$0"), port);
                     _aria2Process.StartInfo.WorkingDirectory = _extractionDir;  // exe 所在目录
                     _aria2Process.StartInfo.UseShellExecute = false;
                     _aria2Process.StartInfo.CreateNoWindow = true;
@@ -342,10 +344,10 @@ namespace Downloader
             }
             catch { }
 
-            // 强制终止进程（确保完全退出）
+            // 等它保存会话后自行退出（aria2 收到关闭请求后约 3 秒才退出），超时再强制终止（确保完全退出）
             try
             {
-                if (_aria2Process != null && !_aria2Process.HasExited)
+                if (_aria2Process != null && !_aria2Process.WaitForExit(10000))
                 {
                     _aria2Process.Kill();
                 }

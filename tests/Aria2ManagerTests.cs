@@ -30,12 +30,15 @@ namespace Downloader.Tests
         }
 
         /// <summary>
-        /// 启动、按文件名下载、轮询到 complete、关闭后 aria2 不再应答
+        /// 启动、按文件名下载、轮询到 complete、关闭后 aria2 不再应答；下载目录以反斜杠结尾时也一样
         /// </summary>
-        [Fact]
-        public void Download_WithFileName_PollsToComplete_ThenShutdownEndsAria2()
+        [Theory]
+        [InlineData("")]
+        [InlineData("dl\\")]
+        public void Download_WithFileName_PollsToComplete_ThenShutdownEndsAria2(string subDir)
         {
-            Assert.True(_manager.Initialize(_downloadDir));
+            string downloadDir = Path.Combine(_downloadDir, subDir);
+            Assert.True(_manager.Initialize(downloadDir));
             string gid = _manager.AddUri(_server.BaseUrl + "file.bin", "named.bin");
 
             Aria2Status last = null;
@@ -53,10 +56,27 @@ namespace Downloader.Tests
             Assert.Equal(gid, last.Gid);
             Assert.Equal(LocalHttpServer.FileBytes.Length, last.TotalLength);
             Assert.Equal(LocalHttpServer.FileBytes.Length, last.CompletedLength);
-            Assert.Equal(LocalHttpServer.FileBytes, File.ReadAllBytes(Path.Combine(_downloadDir, "named.bin")));
+            Assert.Equal(LocalHttpServer.FileBytes, File.ReadAllBytes(Path.Combine(downloadDir, "named.bin")));
 
             _manager.Shutdown();
             Assert.False(RpcAnswers(6800));
+        }
+
+        /// <summary>
+        /// 下载中途关闭：aria2 走完自己的关闭流程，未完成的任务写进会话文件
+        /// </summary>
+        [Fact]
+        public void Shutdown_DuringDownload_SavesItToSession()
+        {
+            string sessionPath = Path.Combine(_manager.ExtractionDir, "aria2.session");
+            Assert.True(_manager.Initialize(_downloadDir));
+            string gid = _manager.AddUri(_server.BaseUrl + "slow.bin", null);
+            Assert.True(WaitFor(gid, status => status.DownloadSpeed > 0).DownloadSpeed > 0);
+
+            _manager.Shutdown();
+            string session = File.ReadAllText(sessionPath);
+            File.WriteAllText(sessionPath, "");
+            Assert.Contains("gid=" + gid, session);
         }
 
         /// <summary>
