@@ -271,7 +271,7 @@ namespace Downloader
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
-                    string responseText = reader.ReadToEnd();
+                    reader.ReadToEnd();
                     return true; // 能连接说明 aria2 在运行（无论是否有错误）
                 }
             }
@@ -310,7 +310,7 @@ namespace Downloader
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
-                        string responseText = reader.ReadToEnd();
+                        reader.ReadToEnd();
                         return true; // RPC 已就绪
                     }
                 }
